@@ -82,7 +82,7 @@ namespace Sage.ApplicationServices.UI.Desktop
         private string _description;
         private string _appName;
         private int _cacheTimeoutMinutes = _cacheTimeOutMinutesDefault;
-        private readonly TimberlineApplicationTaskTarget _target;
+        internal readonly TimberlineApplicationTaskTarget _target;
         private AutoResetEvent _mainTaskWindowSetEvent = new AutoResetEvent(false);
         private System.Windows.Forms.IMessageFilter _msgFilter = new MouseAndKeyEventFilter();
         private IUseCounter _useCountManager;

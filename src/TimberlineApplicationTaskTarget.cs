@@ -258,6 +258,8 @@ namespace Sage.ApplicationServices.UI.Desktop
             }
         }
 
+        public bool PreventModelessDisablingDesktop { get; set; }
+
         public SingleInstanceTask Task
         {
             get
@@ -639,7 +641,8 @@ namespace Sage.ApplicationServices.UI.Desktop
 
                     Task.MainTaskWindowSetEvent.Set();
                     var _currentTsAppShellWindow = new Win32Window(_appshell.WindowHandle);
-                    _currentTsAppShellWindow.EnableWindow(false);
+                    if (!PreventModelessDisablingDesktop)
+                        _currentTsAppShellWindow.EnableWindow(false);
                 }
                 var respMtd = new Sage.Messaging.SuccessResponse(TASK_MODELESS_WIN_TARGET_ID);
                 retVal = respMtd.Xml;
