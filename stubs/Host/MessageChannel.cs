@@ -1,6 +1,6 @@
 // Stand-in for the shell's process message channel. A program started without shell execute
-// writes one message a line to its standard output: the descriptor XML in base64, a space, and
-// the argument ("-" for none, "i:<number>", or "s:<base64 text>"). Each message is sent on the
+// writes one message a line to its standard output: "MSG ", the descriptor XML in base64, a space,
+// and the argument ("-" for none, "i:<number>", or "s:<base64 text>"). Each message is sent on the
 // shell's local board on the shell's UI thread, and the answer goes back as one base64 line on
 // the program's standard input.
 using System;
@@ -29,16 +29,12 @@ namespace Sage.Presentation.Common.ProcessExecution
                 while ((line = process.StandardOutput.ReadLine()) != null)
                 {
                     string[] parts = line.Split(' ');
-                    string xml;
-                    try
-                    {
-                        xml = Decode(parts[0]);
-                    }
-                    catch (FormatException)
+                    if (parts.Length != 3 || parts[0] != "MSG")
                     {
                         continue;
                     }
-                    object argument = parts.Length > 1 ? DecodeArgument(parts[1]) : null;
+                    string xml = Decode(parts[1]);
+                    object argument = DecodeArgument(parts[2]);
                     string answer;
                     try
                     {

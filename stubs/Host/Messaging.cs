@@ -265,7 +265,6 @@ namespace Sage.Messaging.Shared
         public string Board;
         public string MessageId;
         public object Argument;
-        public string Answer;
     }
 
     /// <summary>A message board: sends a message to the targets registered on its dispatcher.</summary>
@@ -289,20 +288,12 @@ namespace Sage.Messaging.Shared
         public string SendMessage(string xml, object argument)
         {
             string messageId = new MessageTypeDescriptorReader(xml).MessageId;
-            MessageSentEventArgs sent = new MessageSentEventArgs { Board = _name, MessageId = messageId, Argument = argument };
-            try
+            EventHandler<MessageSentEventArgs> handler = MessageSent;
+            if (handler != null)
             {
-                sent.Answer = _dispatcher.Dispatch(messageId, xml, argument);
-                return sent.Answer;
+                handler(this, new MessageSentEventArgs { Board = _name, MessageId = messageId, Argument = argument });
             }
-            finally
-            {
-                EventHandler<MessageSentEventArgs> handler = MessageSent;
-                if (handler != null)
-                {
-                    handler(this, sent);
-                }
-            }
+            return _dispatcher.Dispatch(messageId, xml, argument);
         }
     }
 }
