@@ -45,7 +45,10 @@ static class Program
             window.Shown += (s2, e2) => Send("Task.ModelessWindow:" + taskId, "<ProcessId>" + ProcessId + "</ProcessId>", "i:" + window.Handle.ToInt32());
             window.Show(main);
         };
+        Button close = new Button { Text = "Close", Dock = DockStyle.Bottom };
+        close.Click += (s, e) => main.Close();
         main.Controls.Add(modeless);
+        main.Controls.Add(close);
         main.Shown += (s, e) =>
         {
             int hwnd = main.Handle.ToInt32();

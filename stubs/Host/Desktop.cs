@@ -85,6 +85,7 @@ namespace Sage.UI.Desktop
         private readonly MessageBoard _local = new MessageBoard("LOCAL");
         private readonly MessageBoard _broadcast = new MessageBoard("BROADCAST");
         private readonly PlaceholderIcons _icons = new PlaceholderIcons();
+        private readonly TaskRegistry _registry = new TaskRegistry();
         private readonly ListView _taskList = new ListView();
         private readonly ListBox _log = new ListBox();
         private readonly List<ITask> _tasks = new List<ITask>();
@@ -124,6 +125,7 @@ namespace Sage.UI.Desktop
         public MessageBoard LocalMessageBoard { get { return _local; } }
         public MessageBoard BroadcastMessageBoard { get { return _broadcast; } }
         public IntPtr WindowHandle { get { return Handle; } }
+        public TaskRegistry ActiveTaskRegistry { get { return _registry; } }
         public IMessageTargetDispatcher this[string name] { get { return name == "BROADCAST" ? _broadcast.Dispatcher : _local.Dispatcher; } }
         public string ButtonStyle { get { return "Standard"; } }
         public List<ITask> Tasks { get { return _tasks; } }

@@ -38,6 +38,7 @@ namespace Sage.UI.AppShell
         MessageBoard LocalMessageBoard { get; }
         MessageBoard BroadcastMessageBoard { get; }
         IntPtr WindowHandle { get; }
+        TaskRegistry ActiveTaskRegistry { get; }
         void ShowContentWindow(Form window, BaseTask task);
         void ShowFolder(TaskFolder folder);
     }
@@ -234,8 +235,6 @@ namespace Sage.UI.AppShell
 
     public abstract class BaseTask : ITask
     {
-        private static readonly TaskRegistry _registry = new TaskRegistry();
-
         protected IAppShell _appshell;
         protected string _ID;
         protected int _iconIndex;
@@ -277,7 +276,7 @@ namespace Sage.UI.AppShell
 
         public TaskRegistry ActiveTaskRegistry
         {
-            get { return _registry; }
+            get { return _appshell.ActiveTaskRegistry; }
         }
 
         public IMessageTargetDispatcher MessageTargetDispatcher

@@ -238,12 +238,24 @@ namespace Sage.UI.WindowsAPI
                 }
             }
 
+            /// <summary>The top-level window (a child of the root) that holds this one.</summary>
+            private static IntPtr TopLevel(IntPtr window)
+            {
+                IntPtr root = XDefaultRootWindow(Display);
+                IntPtr parent;
+                while (window != root && Children(window, out parent) != null && parent != root && parent != IntPtr.Zero)
+                {
+                    window = parent;
+                }
+                return window;
+            }
+
             internal static bool IsViewable(IntPtr window)
             {
                 lock (typeof(X))
                 {
                     XWindowAttributes attributes = new XWindowAttributes();
-                    return Exists(window) && XGetWindowAttributes(Display, window, ref attributes) != 0 && attributes.map_state == IsViewableState;
+                    return Exists(window) && XGetWindowAttributes(Display, TopLevel(window), ref attributes) != 0 && attributes.map_state == IsViewableState;
                 }
             }
 
@@ -253,7 +265,7 @@ namespace Sage.UI.WindowsAPI
                 {
                     if (Exists(window))
                     {
-                        call(Display, window);
+                        call(Display, TopLevel(window));
                         XSync(Display, false);
                     }
                 }
@@ -266,7 +278,7 @@ namespace Sage.UI.WindowsAPI
                     Call(window, XRaiseWindow);
                     if (focus && IsViewable(window))
                     {
-                        XSetInputFocus(Display, window, 2, IntPtr.Zero);
+                        XSetInputFocus(Display, TopLevel(window), 2, IntPtr.Zero);
                         XSync(Display, false);
                     }
                 }
