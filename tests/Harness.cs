@@ -62,6 +62,10 @@ namespace tsDesktopTasks.Tests
             HostSettings.InstalledApps.Clear();
             HostSettings.InstalledApps.Add(new HostSettings.InstalledApp { Abbreviation = "JC", DisplayName = "Job Cost", Process = "tspath://accounting/JobCost.exe" });
             Directory.CreateDirectory(Folder);
+            if (!Environment.GetEnvironmentVariable("PATH").StartsWith(HostSettings.ProgramRoot))
+            {
+                Environment.SetEnvironmentVariable("PATH", HostSettings.ProgramRoot + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            }
         }
 
         public static T Ui<T>(Func<T> call)

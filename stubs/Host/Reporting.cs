@@ -202,7 +202,8 @@ namespace Sage.Windows.Forms.CompositeControls
             if (DisplayCopyButton) AddButtonToListToolStrip("Copy", (s, e) => _dataManager.Add());
             if (DisplayDeleteButton) AddButtonToListToolStrip("Delete", (s, e) => _dataManager.Delete());
 
-            SplitContainer split = new SplitContainer { Dock = DockStyle.Fill, SplitterDistance = 220 };
+            SplitContainer split = new SplitContainer { Dock = DockStyle.Fill };
+            Load += (s, e) => split.SplitterDistance = 300;
             list.Dock = DockStyle.Fill;
             split.Panel1.Controls.Add(list);
             split.Panel1.Controls.Add(_toolStrip);
