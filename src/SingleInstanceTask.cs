@@ -605,7 +605,7 @@ namespace Sage.ApplicationServices.UI.Desktop
         private void SetAppAbbreviation(XmlNode taskNode)
         {
             XmlNode appNameNode = taskNode.Attributes.GetNamedItem(APP_ABBREVIATION_ATTRIBUTE);
-            if (appNameNode != null)
+            if (appNameNode != null && appNameNode.Value.Length > 0)
             {
                 _appAbbreviation = appNameNode.Value;
             }

@@ -29,6 +29,7 @@ namespace tsDesktopTasks.Tests
             Assert.Equal(single, Written(singleAgain));
             Assert.Equal(multi, Written(multiAgain));
             Assert.True(singleAgain.IsModal);
+            Assert.Null(singleAgain.AppAbbreviation);
             Assert.Contains("CacheProcess=\"True\"", single);
             Assert.Equal("A=1", singleAgain.TaskArguments);
             Assert.Equal(2, multiAgain.InstanceLimit);
