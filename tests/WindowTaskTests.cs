@@ -14,12 +14,10 @@ namespace tsDesktopTasks.Tests
     {
         private const string Document = "FormAssembly='HostStandIn' FormType='Sage.UI.Desktop.DocumentForm'";
 
-        private static string Send(MessageBoardOf board, string messageId, object argument = null)
+        private static string Send(Sage.Messaging.Shared.MessageBoard board, string messageId, object argument = null)
         {
-            return Ui(() => board().SendMessage(new MessageTypeDescriptor(messageId).Xml, argument));
+            return Ui(() => board.SendMessage(new MessageTypeDescriptor(messageId).Xml, argument));
         }
-
-        private delegate Sage.Messaging.Shared.MessageBoard MessageBoardOf();
 
         private static System.Collections.Generic.IEnumerable<T> Inside<T>(Control control)
         {
@@ -100,7 +98,7 @@ namespace tsDesktopTasks.Tests
         public void OpenDocumentWithoutTaskIdOrPositionOpensAPlainDocument()
         {
             DesktopWindow desktop = Desktop("<TaskInfo Type='" + Types + "tsModelessWindowTask' ID='12' ShortName='Documents' " + Document + " />");
-            Send(() => desktop.LocalMessageBoard, "ModelessWindow.OpenDocument:12", "<DocumentWindow DocumentID='9' />");
+            Send(desktop.LocalMessageBoard, "ModelessWindow.OpenDocument:12", "<DocumentWindow DocumentID='9' />");
 
             Form form = Dialog("Document 9");
             Assert.Equal(new Point(0, 0), Ui(() => form.DesktopLocation));
@@ -134,9 +132,9 @@ namespace tsDesktopTasks.Tests
                 "<TaskFolder Type='" + Types + "HeaderSettingTaskFolder' ID='F2' ShortName='Empty' />");
             Assert.True(Logged(desktop, "Failed to load TaskFolder F2: Invalid Xml Task Definition"));
 
-            Send(() => desktop.BroadcastMessageBoard, "FileIO.WriteHeader.jcmaster.dat");
+            Send(desktop.BroadcastMessageBoard, "FileIO.WriteHeader.jcmaster.dat");
             Assert.Equal(0, Count(desktop, "Folder Headers reloaded"));
-            Send(() => desktop.BroadcastMessageBoard, "FileIO.WriteHeader.JCMASTER.DAT");
+            Send(desktop.BroadcastMessageBoard, "FileIO.WriteHeader.JCMASTER.DAT");
             Assert.True(Logged(desktop, "Folder Headers reloaded"));
         }
     }

@@ -199,7 +199,6 @@ namespace Sage.Windows.Forms.CompositeControls
             Text = WindowTitle;
             Size = new Size(560, 360);
             if (DisplayAddButton) AddButtonToListToolStrip("Add", (s, e) => _dataManager.Add());
-            if (DisplayCopyButton) AddButtonToListToolStrip("Copy", (s, e) => _dataManager.Add());
             if (DisplayDeleteButton) AddButtonToListToolStrip("Delete", (s, e) => _dataManager.Delete());
 
             SplitContainer split = new SplitContainer { Dock = DockStyle.Fill };
