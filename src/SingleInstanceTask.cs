@@ -171,7 +171,8 @@ namespace Sage.ApplicationServices.UI.Desktop
             // The attributes are written in the same set that LoadFromXml reads, except
             // UsePassThru, which is not written.
             taskInfoElement.Attributes.Append(GetTimberlineTaskID(taskDocument));
-            taskInfoElement.Attributes.Append(GetAppAbbreviation(taskDocument));
+            if (_appAbbreviation != null)
+                taskInfoElement.Attributes.Append(GetAppAbbreviation(taskDocument));
             taskInfoElement.Attributes.Append(GetHasHub(taskDocument));
             taskInfoElement.Attributes.Append(GetIsHosted(taskDocument));
             taskInfoElement.Attributes.Append(GetIsModal(taskDocument));
@@ -605,7 +606,7 @@ namespace Sage.ApplicationServices.UI.Desktop
         private void SetAppAbbreviation(XmlNode taskNode)
         {
             XmlNode appNameNode = taskNode.Attributes.GetNamedItem(APP_ABBREVIATION_ATTRIBUTE);
-            if (appNameNode != null && appNameNode.Value.Length > 0)
+            if (appNameNode != null)
             {
                 _appAbbreviation = appNameNode.Value;
             }

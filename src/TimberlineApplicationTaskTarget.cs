@@ -632,9 +632,10 @@ namespace Sage.ApplicationServices.UI.Desktop
                     {
                         var _activeTask = Task.ActiveTaskRegistry.Find(Task.ID, processID);
                         _activeTask.WindowHandle = hWnd;
-                        // A modeless task is registered as modal so the shell stays disabled until
-                        // this window closes. The close handlers check the modal count.
-                        _activeTask.IsModal = true;    
+                        // Unless PreventModelessDisablingDesktop is set, a modeless task is registered as modal
+                        // so the shell stays disabled until this window closes. The close handlers check the modal count.
+                        if (!PreventModelessDisablingDesktop)
+                            _activeTask.IsModal = true;
                     }
 
                     System.Diagnostics.Trace.WriteLine(">>> After Lock in Modeless");

@@ -81,23 +81,32 @@ namespace tsDesktopTasks.Tests
         [Fact]
         public void ASeatCountedTaskIsRefusedByTheSeatCounter()
         {
-            DesktopWindow desktop = Desktop(Entry("SingleInstanceTask", "3", "AppAbbreviation='JC' CacheProcess='true'"));
+            DesktopWindow desktop = Desktop(Entry("SingleInstanceTask", "3", "AppAbbreviation='JC' CacheProcess='true'") + Entry("SingleInstanceTask", "4", "AppAbbreviation=''"));
             Run(desktop, "3");
 
             Answer("Job Cost", DialogResult.OK);
             Assert.True(Logged(desktop, "TaskFailedToStart:3"));
+            Run(desktop, "4");
+            Answer("", DialogResult.OK);
+            Assert.True(Logged(desktop, "TaskFailedToStart:4"));
             Assert.Empty(Children());
         }
 
         [Fact]
         public void AModelessWindowDisablesTheDesktopOnlyFromASingleInstanceTask()
         {
-            DesktopWindow desktop = Desktop(Entry("ModelessSingleInstanceTask", "4") + Entry("SingleInstanceTask", "1"));
+            DesktopWindow desktop = Desktop(Entry("ModelessSingleInstanceTask", "4") + Entry("SingleInstanceTask", "1") + Entry("SingleInstanceTask", "2", "IsModal='true'"));
             Run(desktop, "4");
             Assert.True(Logged(desktop, "TaskStarted:4"));
             Click("Open modeless window", "Application - task 4");
             Assert.True(Logged(desktop, "Task.ModelessWindow:4"));
             Assert.True(Ui(() => desktop.Enabled));
+
+            Run(desktop, "2");
+            Assert.True(Logged(desktop, "TaskStarted:2"));
+            Assert.False(Ui(() => desktop.Enabled));
+            CloseApplication(desktop, "2");
+            Assert.True(WaitFor(() => desktop.Enabled));
 
             Run(desktop, "1");
             Assert.True(Logged(desktop, "TaskStarted:1"));
@@ -166,9 +175,12 @@ namespace tsDesktopTasks.Tests
             HostSettings.SetupWizardUnderWay = true;
             DesktopWindow desktop = Desktop(Entry("SingleInstanceTask", "1") + Entry("SingleInstanceTask", "7", "CallContext='SuppressSetupWarning'"));
 
-            Run(desktop, "1");
+            bool returned = false;
+            ITask first = Task(desktop, "1");
+            Post(() => { desktop.Run(first); returned = true; });
             Answer("Setup Wizard", DialogResult.Cancel);
-            Assert.True(WaitFor(() => Count(desktop, "Run Task 1") == 1));
+            Assert.True(WaitFor(() => returned));
+            Assert.Equal(0, Count(desktop, "Task.Init:1") + Count(desktop, "TaskStarted:1"));
             Assert.Empty(Children());
 
             Run(desktop, "7");

@@ -72,6 +72,9 @@ namespace tsDesktopTasks.Tests
 
             Assert.True(Logged(desktop, "Failed to load TaskInfo 12"));
             Run(desktop, "11");
+            // The message box draws its text itself; the text is read from its field.
+            Form box = Dialog("");
+            Assert.Equal("Open a SQL report on print hub", Ui(() => box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(box)));
             Answer("", DialogResult.OK);
         }
 

@@ -12,6 +12,11 @@ static class Program
     {
         string taskFile = args.Length > 0 ? args[0] : "tasks.xml";
         string settings = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(taskFile)), "desktop.settings.xml");
+        if (!File.Exists(settings))
+        {
+            // A task file elsewhere, such as the saved one, runs with the example's settings, which the build copies here.
+            settings = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "desktop.settings.xml");
+        }
         if (File.Exists(settings))
         {
             HostSettings.Load(settings);

@@ -242,6 +242,7 @@ namespace Sage.UI.AppShell
         private string _shortName;
         private string _longName;
         private XmlNode _extendedTaskDataNode;
+        private XmlNode _definition;
 
         public string ID
         {
@@ -292,6 +293,7 @@ namespace Sage.UI.AppShell
         public void Initialize(IAppShell appshell, XmlNode taskNode)
         {
             _appshell = appshell;
+            _definition = taskNode;
             LoadFromXml(taskNode);
             InitializeTask();
         }
@@ -301,10 +303,13 @@ namespace Sage.UI.AppShell
             ExecuteTask(outerTask);
         }
 
-        /// <summary>Creates a TaskInfo element with the task's definition, as the shell saves it.</summary>
+        /// <summary>
+        /// Creates a TaskInfo element with the task's definition, as the shell saves it: the attributes
+        /// of the definition the task was loaded from, with what the task writes on top of them.
+        /// </summary>
         public XmlElement WriteDefinition(XmlDocument document)
         {
-            XmlElement taskInfo = document.CreateElement("TaskInfo");
+            XmlElement taskInfo = _definition == null ? document.CreateElement("TaskInfo") : (XmlElement)document.ImportNode(_definition, false);
             taskInfo.SetAttribute("Type", GetType().FullName);
             WriteTaskInfoAttributes(document, taskInfo);
             return taskInfo;
