@@ -83,6 +83,7 @@ namespace Sage.ApplicationServices.UI.Desktop
                         BringTimberlineTaskWindowToFront(selectForm.TaskInstance.WindowHandle);
                     }
                 }
+                selectForm.Dispose();
             }
             else
             {

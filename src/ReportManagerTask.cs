@@ -127,6 +127,7 @@ namespace Sage.ApplicationServices.UI.Desktop
 
             // Shown modally with no owner; this call blocks until the dialog closes.
             dlg.ShowDialog();
+            dlg.Dispose();
 		}
 
         private void list_ListRfreshed(object sender, EventArgs e)

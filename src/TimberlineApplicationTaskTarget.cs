@@ -53,10 +53,10 @@ namespace Sage.ApplicationServices.UI.Desktop
 
         private IAppShell _appshell;
         /// <summary>
-        /// The field is static, so every instance of this class shares one idle timer. Starting or
-        /// releasing it on one instance disposes a timer that another instance may have started.
+        /// Each instance has its own idle timer, so starting or releasing it on one instance leaves
+        /// the timers of the others running.
         /// </summary>
-        private static System.Threading.Timer _inactiveProcessTimer;
+        private System.Threading.Timer _inactiveProcessTimer;
 
         private readonly string INIT_RET_PARAM1 = "TimberlineTaskID";
         private readonly string INIT_RET_PARAM2 = "WindowStrategy";

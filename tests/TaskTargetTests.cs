@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using Sage.ApplicationServices.UI.Desktop;
 using Sage.Messaging;
 using Sage.UI.AppShell;
@@ -43,6 +44,22 @@ namespace tsDesktopTasks.Tests
             DesktopWindow desktop = Desktop("<TaskInfo Type='" + Types + "SingleInstanceTask' ID='1' ShortName='Entry' Application='" + App + "' TimberlineTaskID='JC_ENTRY' />");
 
             Assert.Null(Send(desktop, "Task.WindowCreated:1", "<WindowTitle>T</WindowTitle>", 4242));
+        }
+
+        [Fact]
+        public void EachCachingTargetKeepsItsOwnIdleTimer()
+        {
+            DesktopWindow desktop = Desktop("<TaskInfo Type='" + Types + "SingleInstanceTask' ID='1' ShortName='A' Application='" + App + "' TimberlineTaskID='A' CacheProcess='true' />"
+                + "<TaskInfo Type='" + Types + "SingleInstanceTask' ID='2' ShortName='B' Application='" + App + "' TimberlineTaskID='B' CacheProcess='true' />");
+
+            // The first task closes with its process cached, which starts its idle timer; then the
+            // second task caches its own process.
+            Send(desktop, "Task.Init:1", "", 999999991);
+            Send(desktop, "Task.Closed:1", "", 999999991);
+            Send(desktop, "Task.Init:2", "", 999999992);
+
+            object target = typeof(SingleInstanceTask).GetField("_target", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Task(desktop, "1"));
+            Assert.NotNull(target.GetType().GetField("_inactiveProcessTimer", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).GetValue(target));
         }
     }
 }
