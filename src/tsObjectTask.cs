@@ -16,13 +16,13 @@ namespace Sage.ApplicationServices.UI.Desktop
 			string extension = Path.GetExtension(this.Arguments).ToLower(); 
 			if (extension == ".mac") 
 			{ 
-				this._iconIndex = (short)this._appshell.ImageManager.IndexOfIcon("Macro");
-				this._disabledIconIndex = (short)this._appshell.ImageManager.IndexOfIcon("MacroDim");
+				this._iconIndex = this._appshell.ImageManager.IndexOfIcon("Macro");
+				this._disabledIconIndex = this._appshell.ImageManager.IndexOfIcon("MacroDim");
 			}
 			else if (extension == ".prn") 
 			{
-				this._iconIndex = (short)this._appshell.ImageManager.IndexOfIcon("PRNFile");
-				this._disabledIconIndex = (short)this._appshell.ImageManager.IndexOfIcon("PRNFile");
+				this._iconIndex = this._appshell.ImageManager.IndexOfIcon("PRNFile");
+				this._disabledIconIndex = this._appshell.ImageManager.IndexOfIcon("PRNFile");
 			}
 			else 
 				base.SetDefaultIcon();

@@ -65,12 +65,12 @@ namespace Sage.ApplicationServices.UI.Desktop
 			base.SetIcon(taskNode);
 			if (_iconIndex == 0)
 			{
-				_iconIndex = (short)this._appshell.ImageManager.IndexOfIcon("TimberlineTask");
-				_disabledIconIndex = (short)this._appshell.ImageManager.IndexOfIcon("TimberlineDisabledTask");
+				_iconIndex = this._appshell.ImageManager.IndexOfIcon("TimberlineTask");
+				_disabledIconIndex = this._appshell.ImageManager.IndexOfIcon("TimberlineDisabledTask");
 			}
-			else if (_iconIndex == (short)this._appshell.ImageManager.IndexOfIcon("TimberlineTask"))
+			else if (_iconIndex == this._appshell.ImageManager.IndexOfIcon("TimberlineTask"))
 			{
-				_disabledIconIndex = (short)this._appshell.ImageManager.IndexOfIcon("TimberlineDisabledTask");
+				_disabledIconIndex = this._appshell.ImageManager.IndexOfIcon("TimberlineDisabledTask");
 			}
 		}
 
