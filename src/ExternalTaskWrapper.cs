@@ -186,12 +186,12 @@ namespace Sage.ApplicationServices.UI.Desktop
 
             // Only the first TaskInfo element is read; a definition with none is rejected.
             System.Xml.XPath.XPathNavigator navigator = new System.Xml.XPath.XPathDocument(new System.IO.StringReader(this._xmlTaskDefinition)).CreateNavigator();
-            System.Xml.XPath.XPathNodeIterator nav = navigator.Select("//TaskInfo");
-            if (nav.MoveNext())
+            System.Xml.XPath.XPathNodeIterator iter = navigator.Select("//TaskInfo");
+            if (iter.MoveNext())
             {
                 // A missing File attribute yields an empty string, which gives the message name
                 // FileIO.WriteHeader. with nothing after it.
-                _file = nav.Current.GetAttribute("File", string.Empty);
+                _file = iter.Current.GetAttribute("File", string.Empty);
             }
             else
             {

@@ -76,10 +76,10 @@ namespace Sage.ApplicationServices.UI.Desktop
 		/// </summary>
 		/// <param name="appName"></param>
 		/// <param name="appProcess"></param>
-		/// <param name="tarkTarget"></param>
-        public static void AddProcessAndTargetForApp(string appName, Process appProcess, TimberlineApplicationTaskTarget tarkTarget)
+		/// <param name="taskTarget"></param>
+        public static void AddProcessAndTargetForApp(string appName, Process appProcess, TimberlineApplicationTaskTarget taskTarget)
         {
-            if (!string.IsNullOrEmpty(appName) && appProcess != null && tarkTarget != null)
+            if (!string.IsNullOrEmpty(appName) && appProcess != null && taskTarget != null)
             {
                 lock (tasksProcessList)
                 {
@@ -87,7 +87,7 @@ namespace Sage.ApplicationServices.UI.Desktop
                     // make sure tasksProcessList contians entry for appName.
                     if (((TasksProcess)tasksProcessList[appName]).ProcessForTasks == appProcess)
                     {
-                        ((TasksProcess)tasksProcessList[appName]).AddTaskTarget(tarkTarget);
+                        ((TasksProcess)tasksProcessList[appName]).AddTaskTarget(taskTarget);
                     }
                 }
             }

@@ -671,8 +671,8 @@ namespace Sage.ApplicationServices.UI.Desktop
             var mtdReader = new Sage.Messaging.MessageTypeDescriptorReader(xmlTypeDescriptor);
             // The argument is the window handle of the modal dialog. It is stored so it can be
             // found again, and cleared when the end message arrives.
-            var appShellWindow = new Win32Window(new IntPtr((int)argument));
-            appShellWindow.SetForegroundWindow();
+            var modalWindow = new Win32Window(new IntPtr((int)argument));
+            modalWindow.SetForegroundWindow();
             Task.ModalWindowHwnd = (int?)argument;
             var respMtd = new Sage.Messaging.SuccessResponse(TASK_MODAL_DIALOG_INTRO_BEGIN_TARGET_ID);
             return respMtd.Xml;
