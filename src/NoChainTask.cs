@@ -59,7 +59,6 @@ namespace Sage.ApplicationServices.UI.Desktop
 			//NOCHAIN < operatorname > < password >
 			string noChainCommandLine = string.Format("NOCHAIN \"{0}\" \"{1}\"",
 				CurrentOperator.Id, CurrentOperator.Password);
-			noChainCommandLine.Trim();
 
             if (Arguments != null && Arguments.Length > 0)
             {

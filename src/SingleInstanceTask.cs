@@ -377,7 +377,7 @@ namespace Sage.ApplicationServices.UI.Desktop
             // different modal task that is still open keeps the shell disabled.
             if (ActiveTaskRegistry.ModalTaskInstances().Length == 0)
             {
-                Win32Window win32Window = new Win32Window((IntPtr)_appshell.WindowHandle);
+                Win32Window win32Window = new Win32Window(_appshell.WindowHandle);
                 if (!win32Window.IsWindowEnabled())
                 {
                     win32Window.EnableWindow(true);
@@ -443,7 +443,7 @@ namespace Sage.ApplicationServices.UI.Desktop
                         || _modalWindowHwnd != null)
                         && taskWindowSet == false)
                     {
-                        taskWindowSet = _mainTaskWindowSetEvent.WaitOne(MAX_TIMBERLINE_TASK_ID, false);
+                        taskWindowSet = _mainTaskWindowSetEvent.WaitOne(50, false);
                         if (_modalWindowHwnd != null)
                         {
                             modalWindowHandleWasPresent = true;
